@@ -274,3 +274,5 @@ public static class GameDiscovery
         }
     }
 }
+
+public sealed record DetectedGame(GameInstallation Installation, string Title, string Source);

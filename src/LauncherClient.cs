@@ -92,7 +92,7 @@ public sealed class LauncherClient : IDisposable
             // A 401 on login means wrong credentials, not an expired
             // session, so we must not clear a cookie that may already be set.
             if (response.StatusCode == HttpStatusCode.Unauthorized && path != "auth/login") ClearSession();
-            string message = response.StatusCode == HttpStatusCode.Unauthorized ? "El correo o la contraseña no son correctos, o tu sesión venció." : response.StatusCode == HttpStatusCode.TooManyRequests ? "Realizaste demasiados intentos. Esperá unos minutos." : response.StatusCode == HttpStatusCode.Conflict ? "Ese correo o usuario ya está registrado." : "No pudimos completar la solicitud. Intentá nuevamente.";
+            string message = response.StatusCode == HttpStatusCode.Unauthorized ? "El correo o la contraseña no son correctos, o tu sesión venció." : response.StatusCode == (HttpStatusCode)429 ? "Realizaste demasiados intentos. Esperá unos minutos." : response.StatusCode == HttpStatusCode.Conflict ? "Ese correo o usuario ya está registrado." : "No pudimos completar la solicitud. Intentá nuevamente.";
             try
             {
                 using JsonDocument document = JsonDocument.Parse(data.ToArray());

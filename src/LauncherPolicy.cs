@@ -45,7 +45,7 @@ public sealed record LauncherPolicy(
                 HttpCompletionOption.ResponseHeadersRead);
             if (!response.IsSuccessStatusCode || response.Content.Headers.ContentLength is > 8192)
                 throw new InvalidOperationException("No pudimos validar el acceso con Belvetra. Volvé a la web y generá un nuevo ticket.");
-            await using var stream = await response.Content.ReadAsStreamAsync();
+            using var stream = await response.Content.ReadAsStreamAsync();
             var buffer = new byte[8193];
             var offset = 0;
             using var timeout = new CancellationTokenSource(TimeSpan.FromSeconds(8));

@@ -19,7 +19,7 @@ static class LauncherRuntime
 
     public static bool EnsureInstalledAndRegistered(string[] arguments)
     {
-        var current = Environment.ProcessPath ??
+        var current = System.Reflection.Assembly.GetEntryAssembly()?.Location ??
             throw new InvalidOperationException("No pudimos preparar el launcher. Volvé a descargarlo desde BELVETRA.");
         current = Path.GetFullPath(current);
         if (!current.Equals(ExecutablePath, StringComparison.OrdinalIgnoreCase))

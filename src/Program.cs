@@ -74,7 +74,7 @@ static class Program
         }
     }
 
-    static GameInstallation? Configure(bool joining = false)
+    internal static GameInstallation? Configure(bool joining = false)
     {
         using var dialog = new ConfigurationWindow(LauncherRuntime.ConfigPath, joining);
         return dialog.ShowDialog() == DialogResult.OK ? dialog.Installation : null;
