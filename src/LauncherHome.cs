@@ -119,7 +119,7 @@ sealed class LauncherHome : Form
             {
                 var detected = GameDiscovery.FindInstalledGames().FirstOrDefault();
                 if (detected is null) Program.Configure();
-                else LauncherConfiguration.Save(LauncherRuntime.ConfigPath, detected.Installation);
+                else await Run(() => { LauncherConfiguration.Save(LauncherRuntime.ConfigPath, detected.Installation); return Task.CompletedTask; });
             }
             await Run(ShowServer);
             await Run(async () => await ShowAccount(await client.Session()));
