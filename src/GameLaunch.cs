@@ -14,7 +14,7 @@ public static class GameLaunch
             WorkingDirectory = installation.Directory
         };
 
-        foreach (var argument in new[] { "-game", "cstrike", "+setinfo", "_belvetra", "", "+setinfo", "_nv", "1.2.0", "+connect", CommunityServer })
+        foreach (var argument in new[] { "-game", "cstrike", "+setinfo", "_belvetra", "", "+setinfo", "_nv", LauncherPolicy.CurrentVersion, "+connect", CommunityServer })
             startInfo.ArgumentList.Add(argument);
 
         return startInfo;
@@ -32,7 +32,7 @@ public static class GameLaunch
         {
             "-game", "cstrike",
             "+setinfo", "_belvetra", ticket.Token,
-            "+setinfo", "_nv", "1.2.0",
+            "+setinfo", "_nv", LauncherPolicy.CurrentVersion,
             "+connect", ticket.Server
         })
             startInfo.ArgumentList.Add(argument);

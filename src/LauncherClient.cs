@@ -27,7 +27,7 @@ public sealed class LauncherClient : IDisposable
         this.sessionPath = sessionPath;
         http = new HttpClient(new HttpClientHandler { CookieContainer = cookies, UseCookies = true, AllowAutoRedirect = false }) { BaseAddress = Api, Timeout = TimeSpan.FromSeconds(35) };
         http.DefaultRequestHeaders.Add("Origin", Origin);
-        http.DefaultRequestHeaders.Add("User-Agent", "Belvetra-Launcher/1.2.0");
+        http.DefaultRequestHeaders.Add("User-Agent", $"Belvetra-Launcher/{LauncherPolicy.CurrentVersion}");
         RestoreSession();
     }
 
