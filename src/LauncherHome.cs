@@ -23,7 +23,7 @@ sealed class LauncherHome : Form
     private readonly ListBox finishes = new() { Size = new Size(430, 80) }, rankings = new() { Size = new Size(430, 90) };
     private WeaponFinish[] finishList = [];
 
-    public LauncherHome(bool startupWindows, bool firstRun)
+    public LauncherHome(bool configureAtStart, bool firstRun)
     {
         Text = "Belvetra Match";
         ClientSize = new Size(800, 560);
@@ -114,7 +114,7 @@ sealed class LauncherHome : Form
         FormClosed += (_, _) => client.Dispose();
         Shown += async (_, _) =>
         {
-            if (startupWindows) Program.Configure();
+            if (configureAtStart) Program.Configure();
             else if (firstRun && !File.Exists(LauncherRuntime.ConfigPath))
             {
                 var detected = GameDiscovery.FindInstalledGames().FirstOrDefault();

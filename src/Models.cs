@@ -19,8 +19,8 @@ public sealed record JoinLink(string Token, string Server, Guid Match)
         var values = new Dictionary<string, string>(StringComparer.Ordinal);
         foreach (var pair in uri.Query.TrimStart('?').Split('&'))
         {
-            var p = pair.Split('=', 2);
-            if (p.Length != 2 || !values.TryAdd(p[0], Uri.UnescapeDataString(p[1])))
+            var parts = pair.Split('=', 2);
+            if (parts.Length != 2 || !values.TryAdd(parts[0], Uri.UnescapeDataString(parts[1])))
                 throw new ArgumentException("El enlace tiene parámetros inválidos o repetidos.");
         }
         if (values.Count != 3

@@ -16,7 +16,7 @@ static class Program
             if (args.Length == 0 || (args.Length == 1 && args[0] == "--configure"))
             {
                 if (LauncherRuntime.EnsureInstalledAndRegistered(args)) return;
-                Application.Run(new LauncherHome(startupWindows: args.Length == 1,
+                Application.Run(new LauncherHome(configureAtStart: args.Length == 1,
                     firstRun: true));
                 return;
             }
