@@ -35,7 +35,7 @@ sealed class ConfigurationWindow : Form
         });
         AcceptButton = ok;
         CancelButton = cancel;
-        games.Items.AddRange(detected.Select(game => (object)$"{game.Title} · {game.Source} · {game.Installation.Executable}").ToArray());
+        games.Items.AddRange(detected.Select(game => $"{game.Title} · {game.Source} · {game.Installation.Executable}").ToArray());
         games.SelectedIndexChanged += (_, _) =>
         {
             if (games.SelectedIndex >= 0) executable.Text = detected[games.SelectedIndex].Installation.Executable;

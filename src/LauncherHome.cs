@@ -154,15 +154,15 @@ sealed class LauncherHome : Form
             $"Bajas {player.Stats.Kills} · Muertes {player.Stats.Deaths} · Headshots {player.Stats.Headshots} · {(int)played.TotalHours} h {played.Minutes} min jugados";
         finishList = player.Finishes;
         finishes.Items.Clear();
-        finishes.Items.AddRange(finishList.Select(finish => (object)($"{finish.Name} · {string.Join(", ", finish.Weapons)} · desde {finish.MinimumTier} · " +
-            (finish.Unlocked ? "desbloqueado" : "bloqueado"))).ToArray());
+        finishes.Items.AddRange(finishList.Select(finish => $"{finish.Name} · {string.Join(", ", finish.Weapons)} · desde {finish.MinimumTier} · " +
+            (finish.Unlocked ? "desbloqueado" : "bloqueado")).ToArray());
     }
 
     private async Task ShowRankings()
     {
         rankings.Items.Clear();
         rankings.Items.AddRange((await client.Rankings())!.Select((player, index) =>
-            (object)$"{index + 1}. {player.Nickname} · {player.Kills} bajas · {player.Deaths} muertes · {player.Headshots} headshots").ToArray());
+            $"{index + 1}. {player.Nickname} · {player.Kills} bajas · {player.Deaths} muertes · {player.Headshots} headshots").ToArray());
     }
 
     private async Task Run(Func<Task> action)
